@@ -87,16 +87,16 @@ namespace GetondabarMod
             var hosting = IsHosting;
             if (!hosting && !UsesServerRules)
                 return false;
-            var shared = pet.GetComponent<ZNetView>()?.GetZDO();
+            var petZdo = pet.GetComponent<ZNetView>()?.GetZDO();
             if (hosting)
             {
-                if (shared == null || !Broadcast(pet, shared))
+                if (petZdo == null || !Broadcast(pet, petZdo))
                     showVanilla?.Invoke();
                 return true;
             }
             // When the pet has no ZDO, or 16 requests are already waiting, the vanilla display is
             // shown at once.
-            if (shared == null || pending.Count >= 16)
+            if (petZdo == null || pending.Count >= 16)
             {
                 showVanilla?.Invoke();
                 return true;
@@ -110,7 +110,7 @@ namespace GetondabarMod
             if (showVanilla != null)
                 pending.Add(new PendingPet { Id = id, Player = player, ShowVanilla = showVanilla,
                     Deadline = Time.unscaledTime + ReplyTimeout });
-            server.Invoke(Report, id, shared.m_uid.UserID, shared.m_uid.ID);
+            server.Invoke(Report, id, petZdo.m_uid.UserID, petZdo.m_uid.ID);
             return true;
         }
 
@@ -235,17 +235,17 @@ namespace GetondabarMod
             // The pet is searched for only among objects in the sectors around the player's
             // sector.
             zdos.FindSectorObjects(characterZdo.GetSector(), ReportSectors, nearbyObjects, null);
-            var shared = nearbyObjects.Find(candidate =>
+            var petZdo = nearbyObjects.Find(candidate =>
                 candidate.m_uid.ID == petId && candidate.m_uid.UserID == petCreator);
             nearbyObjects.Clear();
-            if (shared == null || !(Vector3.SqrMagnitude(characterZdo.GetPosition() - shared.GetPosition()) <= ReportRange * ReportRange))
+            if (petZdo == null || !(Vector3.SqrMagnitude(characterZdo.GetPosition() - petZdo.GetPosition()) <= ReportRange * ReportRange))
                 return false;
-            var instance = scene.FindInstance(shared);
+            var instance = scene.FindInstance(petZdo);
             // If the pet is not instantiated on the server, its prefab supplies the Tameable
             // settings.
-            var instanceObject = instance ? instance.gameObject : scene.GetPrefab(shared.GetPrefab());
-            var invoked = instanceObject ? instanceObject.GetComponent<Tameable>() : null;
-            return invoked && Broadcast(invoked, shared);
+            var instanceObject = instance ? instance.gameObject : scene.GetPrefab(petZdo.GetPrefab());
+            var tameable = instanceObject ? instanceObject.GetComponent<Tameable>() : null;
+            return tameable && Broadcast(tameable, petZdo);
         }
 
         bool Broadcast(Tameable pet, ZDO petZdo)
