@@ -33,10 +33,10 @@ namespace GetondabarMod
         /// <summary>
         /// The first rule whose Name and Prefab, where it gives them, equal the pet's, ignoring case.
         /// </summary>
-        internal static string Match(List<Rule> rules, string configuredName, string prefabName)
+        internal static string Match(List<Rule> rules, string tamedName, string prefabName)
         {
             foreach (var rule in rules)
-                if (Fits(rule.Name, configuredName) && Fits(rule.Prefab, prefabName))
+                if (Fits(rule.Name, tamedName) && Fits(rule.Prefab, prefabName))
                     return rule.Message;
             return null;
         }

@@ -254,8 +254,8 @@ namespace GetondabarMod
             if (!plugin.MessagesEnabled || !pet.GetComponent<Character>() ||
                 (!pet.m_startsTamed && !petZdo.GetBool(ZDOVars.s_tamed, false)))
                 return false;
-            var configuredName = petZdo.GetString(ZDOVars.s_tamedName, "");
-            var message = RuleEngine.Match(plugin.Store.Document.Rules, configuredName,
+            var tamedName = petZdo.GetString(ZDOVars.s_tamedName, "");
+            var message = RuleEngine.Match(plugin.Store.Document.Rules, tamedName,
                 Utils.GetPrefabName(pet.gameObject));
             // A null match means no rule applies, so nothing is broadcast.
             if (message == null || ZRoutedRpc.instance == null)
