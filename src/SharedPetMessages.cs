@@ -8,7 +8,6 @@
  * postfix on ZRoutedRpc.AddPeer.
  */
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 
